@@ -330,7 +330,7 @@ namespace SOLNOTEC.Support
                     // System.Timers.Timer rejects an interval of 0, hence the floor of 1 ms.
                     __dTimer = new System.Timers.Timer (Math.Max ((int)startTimer, 1)) { AutoReset = false };
                     __dTimer.Elapsed += (object o, ElapsedEventArgs e) => {
-                        _Backout();
+                        ((System.Timers.Timer)o).Dispose();
                         if (it != __overallToken) {                         // Time to stop
                             return;
                         }
