@@ -57,6 +57,14 @@ namespace SOLNOTEC.Tests
             Rig.until(() => !rig.receiver.isOn);
         }
 
+    }
+
+    /// <summary>
+    /// A CPLLCJBL's polling takes the ambient scope of the last extension made, and is released
+    /// with it, so this runs apart from the tests that make extensions.
+    /// </summary>
+    [Collection("ambient")]
+    public class AvailabilityTests {
         [Fact]
         public void ASilentUnitIsWokenEvery5SecondsAndUnavailableAtTheThirdMissedPoll() {
             using Rig rig = new Rig(silent: true);

@@ -99,6 +99,7 @@ namespace SOLNOTEC.Tests
         }
     }
 
+    [Collection("ambient")]
     public class PollingTests {
         [Fact]
         public void PollingBacksOffReportsFaultsAndIsReleasedWithItsScope() {
