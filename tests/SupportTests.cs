@@ -52,6 +52,16 @@ namespace SOLNOTEC.Tests
             Assert.InRange(stopped, 11, 99);
             Thread.Sleep(400);
             Assert.Equal(stopped, analog.uShortValue);
+
+            // A target past Max lands on Max, and the ramp ends there.
+            analog.updateAnalog(0);
+            analog.Ramp(SOLNOTECAnalog.Crestron100Percent);
+            Thread.Sleep(2500);
+            Assert.Equal(100, analog.uShortValue);
+            int changes = 0;
+            analog.onAnalog += value => changes++;
+            Thread.Sleep(400);
+            Assert.Equal(0, changes);
         }
 
         [Fact]

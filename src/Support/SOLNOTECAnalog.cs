@@ -205,6 +205,9 @@ namespace SOLNOTEC.Support
         /// <param name="target">The ramp target</param>
         public void Ramp(ushort target) {
             bool ramping = false;
+            // Stepping never moves past Max or below Min, so a target outside them lands on the
+            // nearer bound.
+            target = Math.Min(Math.Max(target, Min), Max);
             lock (concurrencyLock) {
                 _Backout();
                 double t;
@@ -229,22 +232,23 @@ namespace SOLNOTEC.Support
                     // A later Stop, Ramp, Raise or Lower bumps the token and retires this timer.
                     int i = __overallToken;
                     __dTimer = new System.Timers.Timer (t) { AutoReset = true };
-                    // Runs on a pool thread outside concurrencyLock; each value read goes through
-                    // the property's own lock.
+                    // Runs on a pool thread; the steps are taken under concurrencyLock, so an
+                    // updateAnalog from another thread is not overwritten, and sync runs outside it.
                     __dTimer.Elapsed += (e, j) => {
                         if (i != __overallToken) {                      // Take me out!
                             ((System.Timers.Timer)e).Stop();
                             return;
                         }
-                        for (int it = 0; it < s; ++it) {
-                            if (o && uShortValue >= target || !o && uShortValue <= target) {
-                                ((System.Timers.Timer)e).Stop();
-                                // The ramp lands exactly on target.
-                                _updateAnalog(target);
-                                sync();
-                                return;
+                        lock (concurrencyLock) {
+                            for (int it = 0; it < s; ++it) {
+                                if (o && uShortValue >= target || !o && uShortValue <= target) {
+                                    ((System.Timers.Timer)e).Stop();
+                                    // The ramp lands exactly on target.
+                                    _updateAnalog(target);
+                                    break;
+                                }
+                                _updateAnalog(o ? IncrementCrestron(uShortValue) : DecrementCrestron(uShortValue));
                             }
-                            _updateAnalog(o ? IncrementCrestron(uShortValue) : DecrementCrestron(uShortValue));
                         }
                         sync();
                     };
@@ -358,17 +362,20 @@ namespace SOLNOTEC.Support
         /// <param name="raising"></param>
         /// <returns>Returns a "CanCountinue" value, true if it makes sense to progress into another round/iteration</returns>
         bool _Increment(bool raising) {
-            ushort w = uShortValue;
-            ushort p;
-            if (raising) {
-                p = (w < Max) ? (ushort)(w + 1) : Max;
-            } else {
-                p = (w > Min) ? (ushort)(w - 1) : Min;
+            // The hold timer calls this outside concurrencyLock; the lock keeps the step whole.
+            lock (concurrencyLock) {
+                ushort w = uShortValue;
+                ushort p;
+                if (raising) {
+                    p = (w < Max) ? (ushort)(w + 1) : Max;
+                } else {
+                    p = (w > Min) ? (ushort)(w - 1) : Min;
+                }
+                _updateAnalog(p);
+                // False once the step lands on a boundary: with Max 100, 99 steps to 100 and returns
+                // false. A clamped write still counts as a change, so sync reports the boundary again.
+                return raising ? p < Max : p > Min;             // Edge conditions, do not repeat again
             }
-            _updateAnalog(p);
-            // False once the step lands on a boundary: with Max 100, 99 steps to 100 and returns
-            // false. A clamped write still counts as a change, so sync reports the boundary again.
-            return raising ? p < Max : p > Min;             // Edge conditions, do not repeat again
         }
         /// <summary>
         /// If locked, assign the value, but do not sync
