@@ -59,7 +59,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         protected void beginExtension(bool reset, bool logging) {
             nd = new CPLLCSDKDefinition(_args);
-            nd.onConsole = logging && isTesting ? toConsole : (Action<string>)null;
+            nd.onConsole = logging && isTesting ? toConsole : null;
             if (reset) {
                 eDict.Clear();
                 Attributes.Clear();

@@ -254,18 +254,18 @@ namespace SOLNOTEC.SDK.Host
             onConsole?.Invoke($"{nameof(CPLLCSDKExtension)} {nameof(establishDebugging)}()");
             debugSwitch.onException = onException;
             // The switch only writes to the console while testing.
-            debugSwitch.onConsole = isTesting ? toConsole : (Action<string>)null;
+            debugSwitch.onConsole = isTesting ? toConsole : null;
             debugSwitch.onChanged = on => {
                 // The argument is replaced by the switch's current isOn, so the handler always
                 // applies the live state.
                 on = debugSwitch.isOn;
                 isTesting = on;
                 Settings.isTesting = on;
-                debugSwitch.onConsole = on ? toConsole : (Action<string>)null;
+                debugSwitch.onConsole = on ? toConsole : null;
                 onConsole?.Invoke($"{nameof(debugSwitch)}.{nameof(debugSwitch.onChanged)}(...{on}) nd?={(nd != null)}");
                 // nd may be null; it is only touched when present.
                 if (nd != null) {
-                    nd.onConsole = on ? toConsole : (Action<string>)null;
+                    nd.onConsole = on ? toConsole : null;
                 }
                 debuggingChanged(on);
             };

@@ -41,7 +41,7 @@ namespace SOLNOTEC.SDK.Lexicon.MC14
                 // holds.
                 receiver = (JBLReceiver)this.Device;
                 cards = receiver.jbl;
-                cards.setConsole((isTesting) ? toConsole : (Action<string>)null);
+                cards.setConsole((isTesting) ? toConsole : null);
                 cards.onException = onException;
                 cards.onSend = send;
                 cards.onAdd = toManager;
@@ -84,7 +84,7 @@ namespace SOLNOTEC.SDK.Lexicon.MC14
         public override void debuggingChanged(bool on) {
             onConsole?.Invoke($"{nameof(Extension)}.{nameof(debuggingChanged)}({ID},{on})");
             // cards can be null if the constructor faulted.
-            cards?.setConsole((on) ? toConsole : (Action<string>)null);
+            cards?.setConsole((on) ? toConsole : null);
         }
         /// <summary>
         /// Licensing event handler. Base class calls us back when the license state changes.
