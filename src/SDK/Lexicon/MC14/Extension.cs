@@ -44,8 +44,8 @@ namespace SOLNOTEC.SDK.Lexicon.MC14
                 cards.setConsole((isTesting) ? toConsole : null);
                 cards.onException = onException;
                 cards.onSend = send;
-                cards.onAdd = toManager;
-                cards.onUpdate = onUpdateVoid;
+                cards.onAdd = onDeviceAdded;
+                cards.onUpdate = onDeviceUpdated;
                 receiver.build(null);
                 receiver.media.nodes[RECEIVER_DEVICE_SLOT].Entity = ControllerId;
                 deviceAVReceiver = new CPLLCSDKDeviceAVReceiver(this, receiver);
@@ -55,9 +55,8 @@ namespace SOLNOTEC.SDK.Lexicon.MC14
                 deviceAVReceiver.Link();
                 // Transport may be null. Dispose mirrors this check when unsubscribing.
                 if (Transport != null) {
-                    // Binds the (object, GenericEventArgs<string>) overload of send: inbound data
-                    // goes to cards.
-                    Transport.DataReceived += send;
+                    // Inbound data goes to cards.
+                    Transport.DataReceived += received;
                 }
             }
             catch (Exception e) {
@@ -71,7 +70,7 @@ namespace SOLNOTEC.SDK.Lexicon.MC14
             onConsole?.Invoke($"{nameof(Extension)}.Dispose()");
             // Unsubscribed before cards is disposed, so no incoming data reaches disposed cards.
             if (Transport != null) {
-                Transport.DataReceived -= send;
+                Transport.DataReceived -= received;
             }
             cards?.Dispose();
             deviceAVReceiver?.Dispose();
@@ -109,23 +108,23 @@ namespace SOLNOTEC.SDK.Lexicon.MC14
         /// <summary>
         /// Called when a device is added; updates the receiver device.
         /// </summary>
-        /// <param name="b">The added device.</param>
-        private void toManager(SOLNOTECBaseDevice b) => deviceAVReceiver?.Update();
+        /// <param name="device">The added device.</param>
+        private void onDeviceAdded(SOLNOTECBaseDevice device) => deviceAVReceiver?.Update();
 
         /// <summary>
         /// Called when a device is updated; updates the receiver device.
         /// </summary>
-        /// <param name="ol">The updated device.</param>
-        private void onUpdateVoid(SOLNOTECBaseDevice ol) => deviceAVReceiver?.Update();
+        /// <param name="device">The updated device.</param>
+        private void onDeviceUpdated(SOLNOTECBaseDevice device) => deviceAVReceiver?.Update();
 
         private void establishConfiguration() {
             onConsole?.Invoke($"{nameof(Extension)}.{nameof(establishConfiguration)}()");
             beginExtension(true, true);                                 //  .. base call first
             standardPromptsExtension();
-            // Exactly ten slots, numbered 1 to 10. rec_slots reads the same range and the same
-            // ids.
-            for (int rp = 1; rp <= 10; rp++) {
-                nd.addString(rec_slot_id(rp), $"Rec.out {rp}", $"Name of the room in record slot {rp}", string.Empty, false, false);   // Not required
+            // One slot per source, numbered 1 to JBLReceiver.cSources. rec_slots reads the same
+            // range and the same ids.
+            for (int slot = 1; slot <= JBLReceiver.cSources; slot++) {
+                nd.addString(rec_slot_id(slot), $"Rec.out {slot}", $"Name of the room in record slot {slot}", string.Empty, false, false);   // Not required
             }
             endExtension(ApplyConfigurationItems);
         }
@@ -133,19 +132,19 @@ namespace SOLNOTEC.SDK.Lexicon.MC14
         /// This text is the key the names are stored under; changing it stops previously saved
         /// names from being read.
         /// </summary>
-        static String rec_slot_id(int rp) => $"Rec. slot {rp}";         // Naming of room in lexicon room record "slot(s)".
+        static String rec_slot_id(int slot) => $"Rec. slot {slot}";         // Naming of room in lexicon room record "slot(s)".
 
         List<string> rec_slots() {                                        // Return list of configured room names for the record slots
             onConsole?.Invoke($"{nameof(Extension)}.{nameof(rec_slots)} getting..");
-            // Always ten entries, with index 0 holding slot 1. A missing name becomes empty and
+            // One entry per source, with index 0 holding slot 1. A missing name becomes empty and
             // padding is trimmed: slot 3 set to " Den " gives "Den" at index 2.
-            return Enumerable.Range(1,10).Select(id => (nd.getString(rec_slot_id(id)) ?? string.Empty).Trim()).ToList();
+            return Enumerable.Range(1, JBLReceiver.cSources).Select(id => (nd.getString(rec_slot_id(id)) ?? string.Empty).Trim()).ToList();
         }
 
         // Device data out, route to transport
-        void send(string w) {
-            // w must not be null; it is trimmed for the log before any check.
-            onConsole?.Invoke($"{nameof(Extension)}.{nameof(send)}({w.TrimEnd('\r')})");
+        void send(string data) {
+            // data must not be null; it is trimmed for the log before any check.
+            onConsole?.Invoke($"{nameof(Extension)}.{nameof(send)}({data.TrimEnd('\r')})");
             if (!isUp) {
                 onConsole?.Invoke($".. disregaurded.  not licensed.");
                 return;
@@ -155,11 +154,11 @@ namespace SOLNOTEC.SDK.Lexicon.MC14
                 onConsole?.Invoke($".. disregaurded. invalid transport/chanID.");
                 return;
             }
-            Transport.Send(w);
+            Transport.Send(data);
         }
         // Transport data in, route to device
-        void send(object o, GenericEventArgs<string> e) {
-            onConsole?.Invoke($"{nameof(Extension)}.{nameof(send)}({(e?.Data ?? string.Empty).TrimEnd('\r')})");
+        void received(object sender, GenericEventArgs<string> e) {
+            onConsole?.Invoke($"{nameof(Extension)}.{nameof(received)}({(e?.Data ?? string.Empty).TrimEnd('\r')})");
             // A null event or null data is passed on to cards as null.
             cards.Received(e?.Data);
         }
