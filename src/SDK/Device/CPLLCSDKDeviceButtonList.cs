@@ -21,22 +21,14 @@ namespace SOLNOTEC.SDK.Device
         }
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number) {
-            return new CPLLCSDKExtensionUIButtonList(hbv(), item, number);
+            return new CPLLCSDKExtensionUIButtonList(owner(), item, number);
         }
 
-        /// <summary>
-        /// The device.
-        /// </summary>
-        protected SOLNOTECBaseDevice csx() => _device;
-
-        /// <summary>
-        /// The owner.
-        /// </summary>
-        protected ICPLLCOwner hbv() => _owner;
+        protected ICPLLCOwner owner() => _owner;
 
         /// <summary>
         /// The device, with its list settings.
         /// </summary>
-        protected SOLNOTECListButtonsDevice hbw() => _device;
+        protected SOLNOTECListButtonsDevice device() => _device;
     }
 }

@@ -13,8 +13,8 @@ namespace SOLNOTEC.SDK.Device
 
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"ListInterlock[{csx().Name}][{item}][{number}]");
-            return new CPLLCSDKExtensionUIListInterlock(hbv(), hbw().coverType, 100, item, number);
+            onConsole?.Invoke($"ListInterlock[{device().Name}][{item}][{number}]");
+            return new CPLLCSDKExtensionUIListInterlock(owner(), device().coverType, 100, item, number);
         }
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void setMode(string mode)
         {
-            onConsole?.Invoke($"[SOLNOTEC(SDK)][ListInterlock][{csx().Name}].{mode}");
+            onConsole?.Invoke($"[SOLNOTEC(SDK)][ListInterlock][{device().Name}].{mode}");
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }
