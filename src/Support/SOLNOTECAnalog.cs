@@ -43,22 +43,22 @@ namespace SOLNOTEC.Support
             // Retries until the swap lands on the delegate it read. This way concurrent subscribes
             // and unsubscribes are not lost; remove works the same way.
             add {
-                SOLNOTECAnalogChanged @event = __onAnalog;
+                SOLNOTECAnalogChanged current = __onAnalog;
                 SOLNOTECAnalogChanged comparand;
                 do {
-                    comparand = @event;
-                    SOLNOTECAnalogChanged value2 = (SOLNOTECAnalogChanged)Delegate.Combine(comparand, value);
-                    @event = Interlocked.CompareExchange(ref __onAnalog, value2, comparand);
-                } while ((object)@event != comparand);
+                    comparand = current;
+                    SOLNOTECAnalogChanged combined = (SOLNOTECAnalogChanged)Delegate.Combine(comparand, value);
+                    current = Interlocked.CompareExchange(ref __onAnalog, combined, comparand);
+                } while ((object)current != comparand);
             }
             remove {
-                SOLNOTECAnalogChanged @event = __onAnalog;
+                SOLNOTECAnalogChanged current = __onAnalog;
                 SOLNOTECAnalogChanged comparand;
                 do {
-                    comparand = @event;
-                    SOLNOTECAnalogChanged value2 = (SOLNOTECAnalogChanged)Delegate.Remove(comparand, value);
-                    @event = Interlocked.CompareExchange(ref __onAnalog, value2, comparand);
-                } while ((object)@event != comparand);
+                    comparand = current;
+                    SOLNOTECAnalogChanged removed = (SOLNOTECAnalogChanged)Delegate.Remove(comparand, value);
+                    current = Interlocked.CompareExchange(ref __onAnalog, removed, comparand);
+                } while ((object)current != comparand);
             }
         }
 
@@ -210,44 +210,44 @@ namespace SOLNOTEC.Support
             target = Math.Min(Math.Max(target, Min), Max);
             lock (concurrencyLock) {
                 _Backout();
-                double t;
-                ushort r = uShortValue;
-                if (target == r) {                                  // ramping to same element, ignore
+                double interval;
+                ushort current = uShortValue;
+                if (target == current) {                            // ramping to same element, ignore
                     _updateAnalog(target);
                 } else {                                            // ramping Force different rate based on distance then verify the rate is sane
                     ramping = true;
                     // Milliseconds per step, aiming at two seconds in total. A distance of 10
                     // gives 200 ms per step over 10 ticks.
-                    t = 2000d / (Math.Abs(target - r));
-                    int s = 1;
+                    interval = 2000d / (Math.Abs(target - current));
+                    int steps = 1;
                     // Ticks are kept at 150 ms or more by taking several steps per tick. For 0 to
-                    // 100, t is 20, so s = Math.Round(7.5) + 1 = 9 (7.5 rounds to even, 8). That
-                    // makes 12 ticks, about 1.8 s.
-                    if (t < 150){                                   // accelerate Force faster steps, larger increment to same effect in 2s
-                        s = ((int)Math.Round(150 / t)) + 1;
-                        t = 150;
+                    // 100, interval is 20, so steps = Math.Round(7.5) + 1 = 9 (7.5 rounds to even,
+                    // 8). That makes 12 ticks, about 1.8 s.
+                    if (interval < 150){                            // accelerate Force faster steps, larger increment to same effect in 2s
+                        steps = ((int)Math.Round(150 / interval)) + 1;
+                        interval = 150;
                     }
                     // The direction is fixed when the ramp starts.
-                    bool o = target > r;
+                    bool upward = target > current;
                     // A later Stop, Ramp, Raise or Lower bumps the token and retires this timer.
-                    int i = __overallToken;
-                    __dTimer = new System.Timers.Timer (t) { AutoReset = true };
+                    int token = __overallToken;
+                    __dTimer = new System.Timers.Timer (interval) { AutoReset = true };
                     // Runs on a pool thread; the steps are taken under concurrencyLock, so an
                     // updateAnalog from another thread is not overwritten, and sync runs outside it.
-                    __dTimer.Elapsed += (e, j) => {
-                        if (i != __overallToken) {                      // Take me out!
-                            ((System.Timers.Timer)e).Stop();
+                    __dTimer.Elapsed += (sender, args) => {
+                        if (token != __overallToken) {                  // Take me out!
+                            ((System.Timers.Timer)sender).Stop();
                             return;
                         }
                         lock (concurrencyLock) {
-                            for (int it = 0; it < s; ++it) {
-                                if (o && uShortValue >= target || !o && uShortValue <= target) {
-                                    ((System.Timers.Timer)e).Stop();
+                            for (int it = 0; it < steps; ++it) {
+                                if (upward && uShortValue >= target || !upward && uShortValue <= target) {
+                                    ((System.Timers.Timer)sender).Stop();
                                     // The ramp lands exactly on target.
                                     _updateAnalog(target);
                                     break;
                                 }
-                                _updateAnalog(o ? IncrementCrestron(uShortValue) : DecrementCrestron(uShortValue));
+                                _updateAnalog(upward ? IncrementCrestron(uShortValue) : DecrementCrestron(uShortValue));
                             }
                         }
                         sync();
@@ -285,7 +285,7 @@ namespace SOLNOTEC.Support
         public static ushort FromCrestron(ushort percentage) {
             // Rounded to the nearest percent, so 32900 gives 50. 65535 is mapped to 100
             // explicitly.
-            return (ushort)(percentage == Crestron100Percent ? 0x64 : (ushort)(percentage / (float)Crestron1Percent + 0.5f));
+            return (ushort)(percentage == Crestron100Percent ? 100 : (ushort)(percentage / (float)Crestron1Percent + 0.5f));
         }
 
         /// <summary>
@@ -330,18 +330,18 @@ namespace SOLNOTEC.Support
                 // The first step is taken at once; a timer is armed only when that step did not
                 // reach a boundary.
                 if (_Increment(raising)) {
-                    int it = __overallToken;
+                    int token = __overallToken;
                     // System.Timers.Timer rejects an interval of 0, hence the floor of 1 ms.
                     __dTimer = new System.Timers.Timer (Math.Max ((int)startTimer, 1)) { AutoReset = false };
-                    __dTimer.Elapsed += (object o, ElapsedEventArgs e) => {
-                        ((System.Timers.Timer)o).Dispose();
-                        if (it != __overallToken) {                         // Time to stop
+                    __dTimer.Elapsed += (object sender, ElapsedEventArgs args) => {
+                        ((System.Timers.Timer)sender).Dispose();
+                        if (token != __overallToken) {                      // Time to stop
                             return;
                         }
                         __dTimer = new System.Timers.Timer(Math.Max((int)incrementTimer, 1)) { AutoReset = true };
-                        __dTimer.Elapsed += (e0, e1) => {
-                            if (it != __overallToken || !_Increment(raising)) {     // Mark Done or Boundary Reached
-                                ((System.Timers.Timer)e0).Stop();
+                        __dTimer.Elapsed += (repeatSender, repeatArgs) => {
+                            if (token != __overallToken || !_Increment(raising)) {  // Mark Done or Boundary Reached
+                                ((System.Timers.Timer)repeatSender).Stop();
                                 return;
                             }
                             sync();
@@ -364,17 +364,17 @@ namespace SOLNOTEC.Support
         bool _Increment(bool raising) {
             // The hold timer calls this outside concurrencyLock; the lock keeps the step whole.
             lock (concurrencyLock) {
-                ushort w = uShortValue;
-                ushort p;
+                ushort value = uShortValue;
+                ushort next;
                 if (raising) {
-                    p = (w < Max) ? (ushort)(w + 1) : Max;
+                    next = (value < Max) ? (ushort)(value + 1) : Max;
                 } else {
-                    p = (w > Min) ? (ushort)(w - 1) : Min;
+                    next = (value > Min) ? (ushort)(value - 1) : Min;
                 }
-                _updateAnalog(p);
+                _updateAnalog(next);
                 // False once the step lands on a boundary: with Max 100, 99 steps to 100 and returns
                 // false. A clamped write still counts as a change, so sync reports the boundary again.
-                return raising ? p < Max : p > Min;             // Edge conditions, do not repeat again
+                return raising ? next < Max : next > Min;       // Edge conditions, do not repeat again
             }
         }
         /// <summary>
@@ -399,7 +399,7 @@ namespace SOLNOTEC.Support
             __dTimer.Dispose();
             __dTimer = null;
         }
-        int _p_pending;                 // Isolate one thread mode
+        int _delivering;                // 1 while one thread delivers to onAnalog
         int invoked;                    // Last invokings value delivered to onAnalog
         /// <summary>
         /// Conditionally invokes the event only if needed.
@@ -408,7 +408,7 @@ namespace SOLNOTEC.Support
             while (true) {
                 // Only one thread delivers at a time. A thread that loses returns, relying on the
                 // winner to pick up its write.
-                if (Interlocked.CompareExchange(ref _p_pending, 1, 0) != 0) {
+                if (Interlocked.CompareExchange(ref _delivering, 1, 0) != 0) {
                     return;                     // Another thread is delivering
                 }               
                 try {
@@ -432,7 +432,7 @@ namespace SOLNOTEC.Support
                         }
                     }
                 } finally {
-                    Volatile.Write(ref _p_pending, 0);
+                    Volatile.Write(ref _delivering, 0);
                 }
                 // A write whose sync lost the race just before the flag was released would
                 // otherwise go undelivered, so the loop goes round again.
