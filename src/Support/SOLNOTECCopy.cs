@@ -57,12 +57,12 @@ namespace SOLNOTEC.Support
                 // All four characters must be present. A trailing "\x4" or a bad digit leaves the
                 // backslash as literal text, and scanning carries on.
                 if (input[i] == '\\' && i + 3 < input.Length && input[i + 1] == 'x') {
-                    int num = HexNibble(input[i + 2]);
-                    int num2 = HexNibble(input[i + 3]);
-                    if (num >= 0 && num2 >= 0) {
+                    int high = HexNibble(input[i + 2]);
+                    int low = HexNibble(input[i + 3]);
+                    if (high >= 0 && low >= 0) {
                         // Two hex digits give one char, 0 to 255: "\x7f" becomes the char with
                         // code 127.
-                        stringBuilder.Append((char)((num << 4) | num2));
+                        stringBuilder.Append((char)((high << 4) | low));
                         i += 3;
                         continue;
                     }
@@ -76,12 +76,11 @@ namespace SOLNOTEC.Support
                 return c - '0';
             }
             if (c >= 'a' && c <= 'f') {
-                // 97 and 65 are the codes of 'a' and 'A'. Other characters return -1, which
-                // rejects the escape.
-                return c - 97 + 10;
+                // Other characters return -1, which rejects the escape.
+                return c - 'a' + 10;
             }
             if (c >= 'A' && c <= 'F') {
-                return c - 65 + 10;
+                return c - 'A' + 10;
             }
             return -1;
         }
