@@ -64,7 +64,7 @@ namespace SOLNOTEC.Devices
       StringComparer.OrdinalIgnoreCase
     );
 
-    private SOLNOTECTimer _reflectTimer;
+    private SOLNOTECTimer _requeryTimer;
 
     private SOLNOTECTimer _guardTimer;
 
@@ -105,8 +105,8 @@ namespace SOLNOTEC.Devices
 
       lock (this._valueLock)
       {
-        this._reflectTimer?.Dispose();
-        this._reflectTimer = null;
+        this._requeryTimer?.Dispose();
+        this._requeryTimer = null;
         this._guardTimer?.Dispose();
         this._guardTimer = null;
       }
@@ -385,8 +385,8 @@ namespace SOLNOTEC.Devices
 
       lock (this._valueLock)
       {
-        this._reflectTimer?.Dispose();
-        this._reflectTimer = this._isDisposed ? null : new SOLNOTECTimer(this.requerySource, 4500, repeat: false, immediateFirstCall: true);
+        this._requeryTimer?.Dispose();
+        this._requeryTimer = this._isDisposed ? null : new SOLNOTECTimer(this.requerySource, 4500, repeat: false, immediateFirstCall: true);
       }
     }
 
@@ -449,14 +449,12 @@ namespace SOLNOTEC.Devices
 
       if (function != SOLNOTECCommandFunction.High) return;
 
-      bool autoUp = up;
-
       lock (this._valueLock)
       {
         this._repeatTicks = 0;
         this._repeatTimer = new SOLNOTECTimer(() =>
         {
-          this.repeat(name, autoUp);
+          this.repeat(name, up);
         }, 250, repeat: true, immediateFirstCall: true);
       }
     }

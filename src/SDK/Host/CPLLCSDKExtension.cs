@@ -453,9 +453,9 @@ namespace SOLNOTEC.SDK.Host
         }
 
         /* MARK: internal */
-        private void Dumps(string segueway) {
+        private void Dumps(string text) {
             // Console output is routed into the debug switch's log.
-            debugSwitch.Log(segueway);
+            debugSwitch.Log(text);
         }
     }
 }
